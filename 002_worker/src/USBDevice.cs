@@ -8,6 +8,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Linq;
 
 using RegistryLibrary;
@@ -17,105 +18,128 @@ namespace worker
 {
     class USBDevice
     {
+        /// <summary>
+        /// Device instance ID
+        /// </summary>
         public uint DeviceInstanceId { get; private set; }
-        public string Description { get; private set; }
-
-        public string[] HardwareIds { get; private set; }
 
         /// <summary>
-        /// Protected, so instances come only from the static queries. A null description becomes ""
-        /// and missing hardware ids become an empty array, so callers need no null checks.
+        /// Description
         /// </summary>
-        protected USBDevice(DeviceManagement.DeviceInfo info)
+        public string Description { get; private set; }
+
+        /// <summary>
+        /// Hardware Ids
+        /// </summary>
+        public string[] HardwareIds { get; private set; }
+
+        protected USBDevice(DeviceInfo info)
         {
             DeviceInstanceId = info.DeviceInstanceId;
             Description = info.Description;
+            // Description is kept non-null so callers can print or compare it without checks.
             if (Description == null)
+            {
                 Description = "";
-
-            // The cast expects a ReadOnlyCollection<string> or null; any other value type throws
-            // InvalidCastException.
-            System.Collections.ObjectModel.ReadOnlyCollection<string> hardwareIds = (System.Collections.ObjectModel.ReadOnlyCollection<string>)info.GetProperty(DevicePropertyKeys.DEVPKEY_Device_HardwareIds).Value;
-
+            }
+            // The hardware ids property comes back as a read-only collection or null; it is copied
+            // into an array so HardwareIds is never null, only empty.
+            ReadOnlyCollection<string> hardwareIds = (ReadOnlyCollection<string>)(object)info.GetProperty(DevicePropertyKeys.DEVPKEY_Device_HardwareIds).Value;
             if (hardwareIds != null)
             {
-                this.HardwareIds = new string[hardwareIds.Count];
-                hardwareIds.CopyTo(this.HardwareIds, 0);
+                HardwareIds = new string[hardwareIds.Count];
+                hardwareIds.CopyTo(HardwareIds, 0);
             }
             else
-                this.HardwareIds = new string[0];
+            {
+                HardwareIds = new string[0];
+            }
         }
 
         /// <summary>
-        /// Returns the Uninstall result of the first device whose id matches, or false if none
-        /// does.
+        /// Looks the device up again by instance id in a fresh set of all classes, since this
+        /// object keeps no live handle; returns false when the id is no longer found.
         /// </summary>
         protected bool UnInstall()
         {
-            using (DeviceManagement.DeviceInfoSet infos = DeviceManagement.DeviceInfoSet.GetAllClasses())
+            using (DeviceInfoSet all = DeviceInfoSet.GetAllClasses())
             {
-                foreach (DeviceManagement.DeviceInfo di in infos.GetDevices())
+                foreach (DeviceInfo device in all.GetDevices())
                 {
-                    if (di.DeviceInstanceId == this.DeviceInstanceId)
+                    if (device.DeviceInstanceId == DeviceInstanceId)
                     {
-                        return di.Uninstall();
+                        return device.Uninstall();
                     }
                 }
             }
+
             return false;
         }
 
         /// <summary>
-        /// Each matching device is uninstalled and its result ignored. Duplicate ids do no harm,
-        /// and an empty list uninstalls nothing.
+        /// Each match is uninstalled and its result ignored, so one failure never stops the rest;
+        /// ids not found are skipped silently. An empty list uninstalls nothing.
         /// </summary>
         public static void UnInstallDevices(List<uint> deviceIds)
         {
-            using (DeviceManagement.DeviceInfoSet infos = DeviceManagement.DeviceInfoSet.GetAllClasses())
+            using (DeviceInfoSet all = DeviceInfoSet.GetAllClasses())
             {
-                foreach (DeviceManagement.DeviceInfo di in infos.GetDevices())
+                foreach (DeviceInfo device in all.GetDevices())
                 {
-                    if (deviceIds.Contains((uint)di.DeviceInstanceId))
-                        di.Uninstall();
+                    if (deviceIds.Contains(device.DeviceInstanceId))
+                    {
+                        device.Uninstall();
+                    }
                 }
-            }            
+            }
         }
 
         /// <summary>
-        /// http://msdn.microsoft.com/en-us/library/windows/hardware/ff546069%28v=vs.85%29.aspx
+        /// Get list of USB printers
         /// </summary>
         public static IEnumerable<USBDevice> GetPrinters()
         {
             List<USBDevice> result = new List<USBDevice>();
-            using (DeviceManagement.DeviceInfoSet infos = DeviceManagement.DeviceInfoSet.GetAllClasses())
+
+            using (DeviceInfoSet set = DeviceInfoSet.GetAllClasses())
             {
-                foreach (DeviceManagement.DeviceInfo di in infos.GetDevices())
+                foreach (DeviceInfo info in set.GetDevices())
                 {
-                    string enumName = (string)di.GetProperty(DevicePropertyKeys.DEVPKEY_Device_EnumeratorName).Value;
-                    // The comparison is case-sensitive, so "usbprint" would not match.
-                    if (enumName != null && enumName == "USBPRINT")
+                    string enumeratorName = (string)(object)info.GetProperty(DevicePropertyKeys.DEVPKEY_Device_EnumeratorName).Value;
+                    // Only devices enumerated by the USBPRINT bus enumerator count as USB
+                    // printers; devices with no enumerator name are skipped.
+                    if (enumeratorName != null && enumeratorName == "USBPRINT")
                     {
-                        result.Add(new USBDevice(di));
+                        result.Add(new USBDevice(info));
                     }
                 }
             }
+            // Both lists are returned read-only so callers cannot add or remove entries.
             return result.AsReadOnly();
         }
 
+        /// <summary>
+        /// Get list of USB devices
+        /// </summary>
+        /// <param name="onlyConnected">Only devices that are present</param>
         public static IEnumerable<USBDevice> GetDevices(bool onlyConnected = false)
         {
-            List<USBDevice> result = new List<USBDevice>();            
-            DeviceManagement.DeviceInfoSet infos = null;
+            List<USBDevice> result = new List<USBDevice>();
+            DeviceInfoSet set = null;
             if (onlyConnected)
-                infos = DeviceManagement.DeviceInfoSet.GetDevicesPresent(DeviceManagement.DeviceInterfacesClasses.GUID_DEVINTERFACE_USB_DEVICE);
-            else
-                infos = DeviceManagement.DeviceInfoSet.GetDevices(DeviceManagement.DeviceInterfacesClasses.GUID_DEVINTERFACE_USB_DEVICE);
-            // Disposes whichever set the branch above chose.
-            using (infos)
             {
-                foreach (DeviceManagement.DeviceInfo di in infos.GetDevices())
+                set = DeviceInfoSet.GetDevicesPresent(DeviceInterfacesClasses.GUID_DEVINTERFACE_USB_DEVICE);
+            }
+            else
+            {
+                set = DeviceInfoSet.GetDevices(DeviceInterfacesClasses.GUID_DEVINTERFACE_USB_DEVICE);
+            }
+            // The set is disposed here whichever branch created it.
+            using (set)
+            {
+                foreach (DeviceInfo info in set.GetDevices())
                 {
-                    result.Add(new USBDevice(di));
+                    result.Add(new USBDevice(info));
                 }
             }
             return result.AsReadOnly();
