@@ -17,6 +17,12 @@ namespace unzip
             FolderItems items = zipfile.Items();
             // Flag 20 is 4 (no progress dialog) plus 16 (yes to all prompts).
             rootFolder.CopyHere(items, 20);        
+            // CopyHere returns before the shell has finished copying, so wait until every
+            // top-level item stands in the target folder before the program exits.
+            while (rootFolder.Items().Count < items.Count)
+            {
+                System.Threading.Thread.Sleep(100);
+            }
         }
     }
 }

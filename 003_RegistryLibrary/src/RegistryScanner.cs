@@ -96,25 +96,25 @@ namespace RegistryLibrary
         {
             foreach (RegistryPattern config in configPatterns)
             {
-                RegistryKey root = RegistryRoots.getRegistryKey(config.key);
-                if (root != null)
-                    foreach (string software in root.GetSubKeyNames())
-                    {
-                        if (worker.CancellationPending)
+                using (RegistryKey root = RegistryRoots.getRegistryKey(config.key))
+                    if (root != null)
+                        foreach (string software in root.GetSubKeyNames())
                         {
-                            args.Cancel = true;
-                            return;
-                        }
+                            if (worker.CancellationPending)
+                            {
+                                args.Cancel = true;
+                                return;
+                            }
 
-                        if (config.pattern.IsMatch(software))
-                        {
-                            RegistryScannerStatus status = new RegistryScannerStatus();
-                            status.path = software;
-                            status.value = "";
-                            status.match = true;
-                            worker.ReportProgress(0, status);
+                            if (config.pattern.IsMatch(software))
+                            {
+                                RegistryScannerStatus status = new RegistryScannerStatus();
+                                status.path = software;
+                                status.value = "";
+                                status.match = true;
+                                worker.ReportProgress(0, status);
+                            }
                         }
-                    }
             }
         }
 
@@ -252,9 +252,12 @@ namespace RegistryLibrary
                     // above.
                     if (subKeyName != "Wow6432Node")
                     {
-                        if (!ScanAllRecursive(worker, args, path + "\\" + subKeyName, key.OpenSubKey(subKeyName)))
+                        using (RegistryKey subKey = key.OpenSubKey(subKeyName))
                         {
-                            return false;
+                            if (!ScanAllRecursive(worker, args, path + "\\" + subKeyName, subKey))
+                            {
+                                return false;
+                            }
                         }
                     }
                 }

@@ -131,7 +131,7 @@ namespace DraleVex
         private void driverFilesWorker_RunWorkerCompleted(System.Object sender, System.ComponentModel.RunWorkerCompletedEventArgs args)
         {
             driverFilesWorkerDone = true;
-            driverFilesStatus.Text = "Done.";
+            driverFilesStatus.Text = args.Error == null ? "Done." : args.Error.Message;
             isWorkDone();
             if (closeDriverInfoViewPending)
             {
@@ -169,7 +169,7 @@ namespace DraleVex
         private void registryScannerWorker_RunWorkerCompleted(System.Object sender, System.ComponentModel.RunWorkerCompletedEventArgs args)
         {
             registryScannerWorkerDone = true;
-            registryEntriesStatus.Text = "Done.";
+            registryEntriesStatus.Text = args.Error == null ? "Done." : args.Error.Message;
             isWorkDone();
             if (closeDriverInfoViewPending)
             {
@@ -215,8 +215,14 @@ namespace DraleVex
                 builder.AppendLine();
             }
 
-            sw.Write(builder.ToString());
-            sw.Close();
+            try
+            {
+                sw.Write(builder.ToString());
+            }
+            finally
+            {
+                sw.Close();
+            }
         }
 
         private void copyToolStripMenuItem_Click(Object sender, System.EventArgs args)

@@ -105,13 +105,16 @@ namespace DraleVex
                 // Each level's child list is checked before opening, so a missing segment gives
                 // null instead of an exception. Lookup is case-sensitive here, and an unknown root
                 // also gives null.
-                if (subKey.GetSubKeyNames().Contains(subKeyNames[0]))
+                using (RegistryKey parent = subKey)
                 {
-                    subKey = subKey.OpenSubKey(subKeyNames[0]);
-                }
-                else
-                {
-                    subKey = null;
+                    if (subKey.GetSubKeyNames().Contains(subKeyNames[0]))
+                    {
+                        subKey = subKey.OpenSubKey(subKeyNames[0]);
+                    }
+                    else
+                    {
+                        subKey = null;
+                    }
                 }
 
                 traversed.Add(subKeyNames[0]);
@@ -130,27 +133,27 @@ namespace DraleVex
         {
             foreach (RegistryPattern pattern in configPatterns)
             {
-                RegistryKey key = getRegistryKey(pattern.key);
-                if (key != null)
-                {
-                    foreach (string name in key.GetSubKeyNames())
+                using (RegistryKey key = getRegistryKey(pattern.key))
+                    if (key != null)
                     {
-                        if (worker.CancellationPending)
+                        foreach (string name in key.GetSubKeyNames())
                         {
-                            args.Cancel = true;
-                            return;
-                        }
+                            if (worker.CancellationPending)
+                            {
+                                args.Cancel = true;
+                                return;
+                            }
 
-                        if (pattern.pattern.IsMatch(name))
-                        {
-                            RegistryScannerStatus status = new RegistryScannerStatus();
-                            status.path = name;
-                            status.value = "";
-                            status.match = true;
-                            worker.ReportProgress(0, status);
+                            if (pattern.pattern.IsMatch(name))
+                            {
+                                RegistryScannerStatus status = new RegistryScannerStatus();
+                                status.path = name;
+                                status.value = "";
+                                status.match = true;
+                                worker.ReportProgress(0, status);
+                            }
                         }
                     }
-                }
             }
         }
 
@@ -301,9 +304,12 @@ namespace DraleVex
                     {
                         // A false return means cancellation was seen deeper down; it is passed
                         // straight up so every level stops without scanning further.
-                        if (!ScanAllRecursive(worker, args, path + "\\" + name, key.OpenSubKey(name)))
+                        using (RegistryKey subKey = key.OpenSubKey(name))
                         {
-                            return false;
+                            if (!ScanAllRecursive(worker, args, path + "\\" + name, subKey))
+                            {
+                                return false;
+                            }
                         }
                     }
                 }

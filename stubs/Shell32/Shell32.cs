@@ -6,6 +6,7 @@
 using System;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 
 namespace Shell32
 {
@@ -38,6 +39,24 @@ namespace Shell32
         }
 
         public string Path { get; private set; }
+
+        /// <summary>
+        /// The number of top-level items: entries of a directory, or first path segments of a zip.
+        /// </summary>
+        public int Count
+        {
+            get
+            {
+                if (Directory.Exists(Path))
+                {
+                    return Directory.GetFileSystemEntries(Path).Length;
+                }
+                using (ZipArchive archive = ZipFile.OpenRead(Path))
+                {
+                    return archive.Entries.Select(e => e.FullName.Split('/')[0]).Distinct().Count();
+                }
+            }
+        }
     }
 
     public class Folder
