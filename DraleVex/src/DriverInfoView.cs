@@ -68,7 +68,7 @@ namespace DraleVex
         {
             if (registryScannerWorkerDone && driverFilesWorkerDone)
             {
-                this.Text = this.Text = String.Format("{0} - Done", origTitle); ;
+                this.Text = String.Format("{0} - Done", origTitle);
                 buttonSave.Enabled = true;
             }
         }

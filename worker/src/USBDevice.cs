@@ -44,7 +44,7 @@ namespace worker
             }
             // The hardware ids property comes back as a read-only collection or null; it is copied
             // into an array so HardwareIds is never null, only empty.
-            ReadOnlyCollection<string> hardwareIds = (ReadOnlyCollection<string>)(object)info.GetProperty(DevicePropertyKeys.DEVPKEY_Device_HardwareIds).Value;
+            ReadOnlyCollection<string> hardwareIds = (ReadOnlyCollection<string>)info.GetProperty(DevicePropertyKeys.DEVPKEY_Device_HardwareIds).Value;
             if (hardwareIds != null)
             {
                 HardwareIds = new string[hardwareIds.Count];
@@ -105,7 +105,7 @@ namespace worker
             {
                 foreach (DeviceInfo info in set.GetDevices())
                 {
-                    string enumeratorName = (string)(object)info.GetProperty(DevicePropertyKeys.DEVPKEY_Device_EnumeratorName).Value;
+                    string enumeratorName = (string)info.GetProperty(DevicePropertyKeys.DEVPKEY_Device_EnumeratorName).Value;
                     // Only devices enumerated by the USBPRINT bus enumerator count as USB
                     // printers; devices with no enumerator name are skipped.
                     if (enumeratorName != null && enumeratorName == "USBPRINT")
