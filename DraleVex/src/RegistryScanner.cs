@@ -93,10 +93,8 @@ namespace DraleVex
         {
             RegistryKey subKey = null;
             List<string> subKeyNames = new List<string>(name.Split('\\'));
-            List<string> traversed = new List<string>();
 
             string top = subKeyNames[0];
-            traversed.Add(subKeyNames[0]);
             subKeyNames.RemoveAt(0);
 
             registryRoots.TryGetValue(top, out subKey);
@@ -117,7 +115,6 @@ namespace DraleVex
                     }
                 }
 
-                traversed.Add(subKeyNames[0]);
                 subKeyNames.RemoveAt(0);
             }
 
@@ -206,11 +203,11 @@ namespace DraleVex
                 // again below if its data also matches.
                 if (vendor.IsMatch(name))
                 {
-                    RegistryScannerStatus bogus = new RegistryScannerStatus();
-                    bogus.match = true;
-                    bogus.path = path + "\\" + name;
-                    bogus.value = "";
-                    worker.ReportProgress(0, bogus);
+                    RegistryScannerStatus status = new RegistryScannerStatus();
+                    status.match = true;
+                    status.path = path + "\\" + name;
+                    status.value = "";
+                    worker.ReportProgress(0, status);
                 }
 
                 bool match = false;               
@@ -289,11 +286,11 @@ namespace DraleVex
 
                 if (vendor.IsMatch(name))
                 {
-                    RegistryScannerStatus bogus = new RegistryScannerStatus();
-                    bogus.match = true;
-                    bogus.path = path + "\\" + name;
-                    bogus.value = "";
-                    worker.ReportProgress(0, bogus);
+                    RegistryScannerStatus status = new RegistryScannerStatus();
+                    status.match = true;
+                    status.path = path + "\\" + name;
+                    status.value = "";
+                    worker.ReportProgress(0, status);
                 }
 
                 try

@@ -42,10 +42,8 @@ namespace RegistryLibrary
             RegistryKey root = null;
             RegistryKey result = null;
             List<string> path_parts = new List<string>(name.Split('\\'));
-            List<string> relative_path = new List<string>();
 
             string key = path_parts[0];
-            relative_path.Add(path_parts[0]);
             path_parts.RemoveAt(0);
 
             allRoots.TryGetValue(key, out root);
